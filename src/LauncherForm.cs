@@ -104,7 +104,8 @@ namespace VeldeMex {
             try {
                 string json;
                 using (WebClient wc = NewClient()) {
-                    json = await wc.DownloadStringTaskAsync(new Uri("https://news.example/data/news.json?t=" + DateTime.UtcNow.Ticks));
+                    string url = LauncherIniGet(clientDir, "NewsUrl");
+                    json = await wc.DownloadStringTaskAsync(new Uri((url.Length > 0 ? url : "https://news.example/data/news.json") + "?t=" + DateTime.UtcNow.Ticks));
                 }
                 Dictionary<string, object> data = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
                 object value;
@@ -180,7 +181,7 @@ namespace VeldeMex {
             playChecking = false;
 
             if (needUpdate) {
-                await UpdateAsync(false);
+                await run(false);
                 if (ready) StartGame();   // update finished → continue like nothing happened
                 return;
             }

@@ -15,6 +15,17 @@ using System.IO.Compression;
 
 namespace VeldeMex
 {
+    internal static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new LauncherForm(Path.GetDirectoryName(Application.ExecutablePath)));
+        }
+    }
+
     internal partial class LauncherForm : Form
     {
         // Sends the pending crash_*.txt reports (with their .dmp files) to the crash collector.
@@ -104,6 +115,51 @@ namespace VeldeMex
                     return (await sr.ReadToEndAsync()).Trim() == "ok";
             }
             catch { return false; }
+        }
+
+        // The launcher's own settings: VeldeMex.ini, "key value" lines as in neuz.ini.
+        static string LauncherIniGet(string dir, string key)
+        {
+            string[] v = new NeuzIni(Path.Combine(dir, "VeldeMex.ini")).Get(key);
+            return v == null ? "" : string.Join(" ", v);
+        }
+
+        static void LauncherIniSet(string dir, string key, string value)
+        {
+            var ini = new NeuzIni(Path.Combine(dir, "VeldeMex.ini"));
+            ini.Set(key, value);
+            ini.Save();
+        }
+
+        // The crash collector's address, null when none is set.
+        string CrashUrl()
+        {
+            string url = LauncherIniGet(clientDir, "CrashUrl");
+            return url.Length > 0 ? url : null;
+        }
+
+        bool AskSendCrash(int count, out bool remember)
+        {
+            using (var f = new Form { Text = "VelviRio", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent,
+                                      ClientSize = new System.Drawing.Size(380, 150), MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false })
+            {
+                var box = new CheckBox { Text = "Remember my choice", Bounds = new System.Drawing.Rectangle(16, 70, 240, 24) };
+                var yes = new Button { Text = "Send", DialogResult = DialogResult.Yes, Bounds = new System.Drawing.Rectangle(176, 108, 90, 28) };
+                var no = new Button { Text = "Don't send", DialogResult = DialogResult.No, Bounds = new System.Drawing.Rectangle(274, 108, 90, 28) };
+                f.Controls.AddRange(new Control[] { new Label { Bounds = new System.Drawing.Rectangle(16, 14, 348, 50),
+                    Text = "The game closed unexpectedly (" + count + " crash report" + (count == 1 ? "" : "s") + ").\nSend them to help us fix it?" }, box, yes, no });
+                f.AcceptButton = yes;
+                f.CancelButton = no;
+                bool send = f.ShowDialog(this) == DialogResult.Yes;
+                remember = box.Checked;
+                return send;
+            }
+        }
+
+        // The report and its minidump.
+        static void DeleteCrash(string txt)
+        {
+            try { File.Delete(txt); File.Delete(Path.ChangeExtension(txt, ".dmp")); } catch { }
         }
 
         async Task<string> FetchPatchFile(string name)

@@ -60,6 +60,22 @@ namespace VeldeMex {
 
         // WebClient con GZip/Deflate en la petición e IPv6 saltado (fallback IPv4).
         private class FastWebClient : System.Net.WebClient {
+            public int lim = int.MaxValue;                     // speed cap, bytes per second
+            private long rangeFrom = -1, rangeTo = -1;
+
+            // asks the next request for bytes from..to; (-1, -1) clears it
+            public void UseRange(long from, long to) { rangeFrom = from; rangeTo = to; }
+
+            protected override System.Net.WebResponse GetWebResponse(System.Net.WebRequest request) {
+                return Capped(base.GetWebResponse(request));
+            }
+            protected override System.Net.WebResponse GetWebResponse(System.Net.WebRequest request, IAsyncResult result) {
+                return Capped(base.GetWebResponse(request, result));
+            }
+            private System.Net.WebResponse Capped(System.Net.WebResponse r) {
+                return lim < int.MaxValue && r != null ? new CappedResponse(r, lim) : r;
+            }
+
             protected override System.Net.WebRequest GetWebRequest(Uri address) {
                 var wr = base.GetWebRequest(address);
                 var hr = wr as System.Net.HttpWebRequest;
@@ -70,9 +86,48 @@ namespace VeldeMex {
                             throw new NotSupportedException("IPv6 skipped");
                         return null;
                     };
+                    if (rangeFrom >= 0) hr.AddRange(rangeFrom, rangeTo);
                 }
                 return wr;
             }
+        }
+
+        // a response whose stream is read at no more than lim bytes per second
+        private class CappedResponse : System.Net.WebResponse {
+            private readonly System.Net.WebResponse inner;
+            private readonly int lim;
+            public CappedResponse(System.Net.WebResponse inner, int lim) { this.inner = inner; this.lim = lim; }
+            public override long ContentLength { get { return inner.ContentLength; } set { } }
+            public override string ContentType { get { return inner.ContentType; } set { } }
+            public override System.Net.WebHeaderCollection Headers { get { return inner.Headers; } }
+            public override Uri ResponseUri { get { return inner.ResponseUri; } }
+            public override void Close() { inner.Close(); }
+            public override Stream GetResponseStream() { return new CappedStream(inner.GetResponseStream(), lim); }
+        }
+
+        private class CappedStream : Stream {
+            private readonly Stream inner;
+            private readonly int lim;
+            private readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+            private long total;
+            public CappedStream(Stream inner, int lim) { this.inner = inner; this.lim = lim; }
+            public override int Read(byte[] buffer, int offset, int count) {
+                int n = inner.Read(buffer, offset, count);
+                total += n;
+                double ahead = (double)total / lim - clock.Elapsed.TotalSeconds;
+                if (ahead > 0) System.Threading.Thread.Sleep((int)(ahead * 1000));
+                return n;
+            }
+            public override bool CanRead { get { return true; } }
+            public override bool CanSeek { get { return false; } }
+            public override bool CanWrite { get { return false; } }
+            public override long Length { get { return inner.Length; } }
+            public override long Position { get { return total; } set { throw new NotSupportedException(); } }
+            public override void Flush() { }
+            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+            public override void SetLength(long value) { throw new NotSupportedException(); }
+            public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
+            protected override void Dispose(bool disposing) { if (disposing) inner.Dispose(); base.Dispose(disposing); }
         }
 
         private class NewsItem { public string Date = "", Title = "", Body = ""; }
@@ -165,7 +220,7 @@ namespace VeldeMex {
                 }
                 foreach (var r in V5FreeSockets)
                     g.DrawImage(imgBtn5, RectangleF.Inflate(r, r.Width * 0.12f, r.Height * 0.12f));
-            }
+            } else foreach (var b in new[] { btnMin, btnSettings, btnClose, btnHome, btnDiscord, btnCheck }) DrawButton(g, b);
             // Titular HOT NEWS generado, anclado al borde superior del frame de novedades.
             using (Font F = F4(ffCinzelK4, 11.5f, "Segoe UI Black"))
                 Outlined(g, "HOT NEWS", F, Color.FromArgb(255, 245, 220, 154), Color.FromArgb(220, 8, 14, 22), 3, V5NewsHead, center);
@@ -196,7 +251,8 @@ namespace VeldeMex {
         private void OnFormClosedStopAnim(object sender, FormClosedEventArgs e) { anim.Stop(); }
 
         private async void OnStartUpdate(object sender, EventArgs e) {
-            await UpdateAsync(false);
+            await run(false);
+            RefreshLauncherNews();
         }
 
         private static string CacheFileName(FileInfo f) { return f.Name; }

@@ -42,15 +42,15 @@ namespace VeldeMex
                     try { string n = await DownloadText("news.txt"); news.Text = n; } catch { news.Text = DefaultNews; }
                     if (string.IsNullOrWhiteSpace(news.Text)) news.Text = DefaultNews;
                 }
-                CheckServerAsync(null); LoadFameAsync();
+                CheckServerStatus(null); LoadFameAsync();
                 SetStatus("✔ VelviRio is already running. Ready to start another client!");
                 SetReady(true); return;
             }
 
-            if (devMode) { lblVersion.Text = "Local build"; news.Text = DefaultNews; LoadFameAsync(); SetStatus("✔ Ready to play!"); barFile.Value = barTotal.Value = 100; CheckServerAsync(null); SetReady(true); return; }
+            if (devMode) { lblVersion.Text = "Local build"; news.Text = DefaultNews; LoadFameAsync(); SetStatus("✔ Ready to play!"); barFile.Value = barTotal.Value = 100; CheckServerStatus(null); SetReady(true); return; }
 
             try { string[] v = new NeuzIni(Path.Combine(clientDir, "neuz.ini")).Get("ip");
-                  string h = (v != null && v.Length > 0 ? v[0] : "").Trim('"'); if (h.Length > 2) CheckServerAsync(h); } catch { }
+                  string h = (v != null && v.Length > 0 ? v[0] : "").Trim('"'); if (h.Length > 2) CheckServerStatus(h); } catch { }
             SetStatus("Connecting to patch server…");
 
             try { manifest = Manifest.Parse(await DownloadText("manifest.txt")); }
@@ -61,7 +61,7 @@ namespace VeldeMex
             try { string n = await DownloadText("news.txt"); news.Text = n; } catch { news.Text = DefaultNews; }
             if (string.IsNullOrWhiteSpace(news.Text)) news.Text = DefaultNews;
             LoadFameAsync();
-            CheckServerAsync(null);
+            CheckServerStatus(null);
 
             var self = manifest.Files.FirstOrDefault(f => string.Equals(f.Path, LauncherExeName, StringComparison.OrdinalIgnoreCase));
             if (self != null && !string.Equals(Sha1OfFile(Application.ExecutablePath), self.Sha1, StringComparison.OrdinalIgnoreCase))
@@ -70,7 +70,7 @@ namespace VeldeMex
                 try
                 {
                     string newExe = Application.ExecutablePath + ".new";
-                    await DownloadAndUnpack(self, newExe, null);
+                    await DownloadAndUnpack(self, newExe, _ => { });
                     string script = Path.Combine(clientDir, "_launcher_update.cmd");
                     File.WriteAllText(script, "@echo off\r\nping 127.0.0.1 -n 2 > nul\r\nmove /y \"" + newExe + "\" \"" + Application.ExecutablePath + "\" > nul\r\nstart \"\" \"" + Application.ExecutablePath + "\" --updated\r\ndel \"%~f0\"\r\n", Encoding.Default);
                     var psi = new ProcessStartInfo("cmd.exe", "/c \"" + script + "\"") { CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = clientDir };
@@ -94,10 +94,10 @@ namespace VeldeMex
                     while (fail == null)
                     {
                         ManifestEntry f; lock (queue) { if (queue.Count == 0) return; f = queue.Dequeue(); }
-                        try { await DownloadAndUnpack(f, Path.Combine(clientDir, f.Path.Replace('/', '\\')), d => BeginInvoke((Action)(() => SetProgress((done + d) * 100 / total, ++finished, fileCount, f.Path)))); }
+                        try { await DownloadAndUnpack(f, Path.Combine(clientDir, f.Path.Replace('/', Path.DirectorySeparatorChar)), d => SetProgress((done + d * f.GzSize / 100) * 100 / total, finished, fileCount, f.Path)); }
                         catch (Exception e) { fail = e; return; }
                         lock (cache) cache[f.Path] = f.Sha1;
-                        done += f.GzSize;
+                        done += f.GzSize; finished++;
                     }
                 };
                 await Task.WhenAll(Enumerable.Range(0, Math.Min(6, fileCount)).Select(_ => worker()));
@@ -123,7 +123,7 @@ namespace VeldeMex
                 for (int i = 0; i < files.Count; i++)
                 {
                     var f = files[i]; if (i % FillCap == 0) { int pct = i * 100 / Math.Max(1, files.Count), n = i; BeginInvoke((Action)(() => { SetStatus(string.Format("Checking files… {0}/{1}", n, files.Count)); barTotal.Value = pct; })); }
-                    string full = Path.Combine(clientDir, f.Path.Replace('/', '\\'));
+                    string full = Path.Combine(clientDir, f.Path.Replace('/', Path.DirectorySeparatorChar));
                     if (!File.Exists(full)) { t.Add(f); continue; }
                     if (f.Keep) continue;
                     FileInfo fi = new FileInfo(full); if (fi.Length != f.Size) { t.Add(f); continue; }

@@ -117,12 +117,13 @@ namespace VeldeMex
                                 g.DrawLine(p, ex, ey, ex + (float)(rx * k * 0.75), ey + (float)(ry * k * 0.75));
                             }
                         }
+                        else if (b.Caption.Length == 1)
+                            using (Font f = new Font("Segoe UI", k * 2.4f, FontStyle.Bold, GraphicsUnit.Pixel))
+                            using (SolidBrush br = new SolidBrush(p.Color))
+                            using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+                                g.DrawString(b.Caption, f, br, x, y, sf);
                         else { g.DrawLine(p, x - k, y - k, x + k, y + k); g.DrawLine(p, x + k, y - k, x - k, y + k); }
                     }
-                if (b.Hover && !string.IsNullOrEmpty(b.Tip))     // tooltip below (above is the titlebar)
-                    using (Font f = new Font("Segoe UI", 8.5f, FontStyle.Bold))
-                    using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center })
-                        ShadowText(g, b.Tip, f, Color.White, new RectangleF(cx - 60, rc.Bottom + 2, 120, 18), sf);
                 return;
             }
             if (b.Img != null)
@@ -160,7 +161,27 @@ namespace VeldeMex
             return list;
         }
 
-        protected override void OnPaint(PaintEventArgs e) { }
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            Graphics g = e.Graphics;
+            NortaVio.BlStyle.Hq(g);
+            if (imgFrame4 == null)
+                using (GraphicsPath ch = RR(V4Channel, V4Channel.Height / 2f))
+                using (var bg = new LinearGradientBrush(ClientRectangle, Color.FromArgb(22, 64, 140), Color.FromArgb(6, 18, 44), 90f))
+                using (var cb = new SolidBrush(Color.FromArgb(210, 4, 14, 36)))
+                {
+                    g.FillRectangle(bg, ClientRectangle);
+                    g.FillPath(cb, ch);
+                }
+            if (slides.Count > 0)   // the next slide shows from 5.4 s on, as its title does
+                Cover(g, slides[slides.Count > 1 && slideClock.ElapsedMilliseconds > 5400 ? (slideIdx + 1) % slides.Count : slideIdx], V4Slider);
+            else
+                using (var sb = new LinearGradientBrush(V4Slider, Color.FromArgb(70, 150, 225), Color.FromArgb(12, 44, 110), 90f))
+                    g.FillRectangle(sb, V4Slider);
+            V4SliderTop(g);
+            using (var center = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+                V4RenderMid(g, center);
+        }
 
         UiButton HitTest(Point p)
         {
@@ -259,7 +280,7 @@ namespace VeldeMex
         void RemoveObsolete(Manifest m)
         {
             if (m.Deletes.Count == 0) return;
-            string clientRoot = Path.GetFullPath(clientDir).TrimEnd('\\') + "\\";
+            string clientRoot = Path.GetFullPath(clientDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var keep = new HashSet<string>(m.Files.Select(f => f.Path), StringComparer.OrdinalIgnoreCase);
             int n = 0;
             foreach (string d in m.Deletes)
@@ -270,7 +291,7 @@ namespace VeldeMex
                     if (keep.Contains(d)) continue;
                     string leaf = d.Substring(d.LastIndexOfAny(new[] { '/', '\\' }) + 1);
                     if (NeverDelete.Any(x => string.Equals(x, leaf, StringComparison.OrdinalIgnoreCase))) continue;
-                    string p = Path.GetFullPath(Path.Combine(clientRoot, d.Replace('/', '\\')));
+                    string p = Path.GetFullPath(Path.Combine(clientRoot, d.Replace('/', Path.DirectorySeparatorChar)));
                     if (!p.StartsWith(clientRoot, StringComparison.OrdinalIgnoreCase)) continue;
                     if (File.Exists(p)) { File.Delete(p); n++; }
                 }
@@ -386,36 +407,6 @@ namespace VeldeMex
             }
         }
 
-        // verify manifest hashes against files on disk, several workers in parallel
-        async Task<List<ManifestEntry>> CheckFiles(List<ManifestEntry> files, Dictionary<string, string> cache, bool force)
-        {
-            var keep = new HashSet<string>(files.Select(f => f.Path), StringComparer.OrdinalIgnoreCase);
-            foreach (string k in cache.Keys.Where(k => !keep.Contains(k)).ToList()) cache.Remove(k);
-            var queue = new Queue<ManifestEntry>(files);
-            var toFetch = new List<ManifestEntry>();
-            var gate = new object();
-            var workers = new List<Task>();
-            for (int w = 0; w < 4; w++) workers.Add(Task.Run(() =>
-            {
-                while (true)
-                {
-                    ManifestEntry f; lock (gate) { if (queue.Count == 0) return; f = queue.Dequeue(); }
-                    string full = Path.Combine(clientDir, f.Path.Replace('/', Path.DirectorySeparatorChar));
-                    bool stale = !File.Exists(full);
-                    if (!stale)
-                    {
-                        string sha;
-                        lock (cache) sha = LocalSha1(full, f.Path, cache, force);
-                        stale = !string.Equals(sha, f.Sha1, StringComparison.OrdinalIgnoreCase);
-                    }
-                    if (stale)
-                        lock (gate) toFetch.Add(f);
-                }
-            }));
-            await Task.WhenAll(workers);
-            return toFetch;
-        }
-
         // server publishes a zip of the whole client; fast path before per-file updates
         async Task<bool> TryFullPackage()
         {
@@ -492,18 +483,18 @@ namespace VeldeMex
                 Directory.CreateDirectory(tmp);
                 try
                 {
-                    string tmpRoot = Path.GetFullPath(tmp).TrimEnd('\\') + "\\";
+                    string tmpRoot = Path.GetFullPath(tmp).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                     using (var zip = ZipFile.OpenRead(zipPath))
                         foreach (var entry in zip.Entries)
                         {
                             if (entry.Name.Length == 0) continue;   // directory entry
-                            string dest = Path.GetFullPath(Path.Combine(tmp, entry.FullName.Replace('/', '\\')));
+                            string dest = Path.GetFullPath(Path.Combine(tmp, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
                             if (!dest.StartsWith(tmpRoot, StringComparison.OrdinalIgnoreCase)) continue;
                             Directory.CreateDirectory(Path.GetDirectoryName(dest));
                             entry.ExtractToFile(dest, true);
                         }
                     SetProgress(96);
-                    string rootUrl = tmp.Length == 3 ? tmp.Substring(0, 2) + "\\" : tmp + "\\";
+                    string rootUrl = tmp.Length == 3 ? tmp.Substring(0, 2) + Path.DirectorySeparatorChar : tmp + Path.DirectorySeparatorChar;
                     foreach (string p in Directory.GetFiles(tmp, "*", SearchOption.AllDirectories))
                     {
                         string dest = Path.Combine(clientDir, p.Substring(rootUrl.Length));
@@ -516,6 +507,7 @@ namespace VeldeMex
                 var verMatch = Regex.Match(pkgVersion ?? "", "\"version\"\\s*:\\s*\"([^\"]*)\"");
                 File.WriteAllText(Path.Combine(clientDir, "version.txt"), verMatch.Success ? verMatch.Groups[1].Value : launcherVersion, Encoding.ASCII);
                 SetProgress(100);
+                fullPackageUsed = true;
                 return true;
             }
             catch { return false; }
@@ -581,33 +573,6 @@ namespace VeldeMex
             s = Regex.Replace(s ?? "", @"\[([^\]]+)\]\([^)]+\)", "$1");
             s = Regex.Replace(s, @"[*_`#>]", "");
             return Regex.Replace(s, @"\s+", " ").Trim();
-        }
-
-        async void LoadWebNewsAsync()
-        {
-            try
-            {
-                SetNewsImages(null); webNewsMeta.Clear(); webNews = new List<UiText>(); newsProgress = 1; Invalidate();
-                news = NewsText("Loading news…");
-                string json = await DownloadText("news.php");
-                var articles = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(json) as object[];
-                if (articles == null || articles.Length == 0) { news = NewsText("No posts yet."); return; }
-                webNews.Clear();
-                foreach (var o0 in articles)
-                {
-                    var a = o0 as Dictionary<string, object>; if (a == null) continue;
-                    var tdict = a["title"] as Dictionary<string, object>;
-                    var bdict = a["text"] as Dictionary<string, object>;
-                    string date = Convert.ToString(a["date"]);
-                    string entry = CleanNews((tdict != null && tdict.ContainsKey("en") ? Convert.ToString(tdict["en"]) : "") + "\n" +
-                                             (bdict != null && bdict.ContainsKey("en") ? Convert.ToString(bdict["en"]) : ""));
-                    if (entry.Length == 0) continue;
-                    webNews.Add(NewsText(entry, AppFonts.Get("Hangul")));
-                    webNewsMeta.Add(new[] { date, Convert.ToString(a["id"]), Convert.ToString(a["tag"]) });
-                }
-                news = webNews.Count > 0 ? webNews[0] : NewsText("No news.");
-            }
-            catch { news = NewsText("News feed is temporarily unavailable, please try again later."); webNews = new List<UiText>(); }
         }
 
         async void LoadFameAsync()
@@ -716,7 +681,7 @@ namespace VeldeMex
                         SetStatus("Ready. See you soon!");
                         if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
                         Activate();
-                        CheckCrashReports();
+                        SendPendingCrashReports();
                     });
                 };
             }
