@@ -114,8 +114,9 @@ namespace NortaVio
             dd.Items.Add(host);
             list.Picked += delegate(int i) { dd.Close(); SelectedIndex = i; };
             // Dispose after the current message has been handled.
-            dd.Closed += delegate { if (IsHandleCreated) BeginInvoke(new Action(dd.Dispose)); };
+            dd.Closed += delegate { ReleaseKeyboard(dd); if (IsHandleCreated) BeginInvoke(new Action(dd.Dispose)); };
             dd.Show(this, new Point(0, Height + 2));
+            ReleaseKeyboard(dd);
             list.Focus();
         }
 
