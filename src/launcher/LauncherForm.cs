@@ -122,7 +122,7 @@ namespace VeldeMex
                 var t = new List<ManifestEntry>();
                 for (int i = 0; i < files.Count; i++)
                 {
-                    var f = files[i]; if (i % FillCap == 0) { int pct = i * 100 / Math.Max(1, files.Count), n = i; BeginInvoke((Action)(() => { SetStatus(string.Format("Checking files… {0}/{1}", n, files.Count)); barTotal.Value = pct; })); }
+                    var f = files[i]; if (i % FillCap == 0) { int pct = i * 100 / Math.Max(1, files.Count), n = i; Invoke((Action)(() => { SetStatus(string.Format("Checking files… {0}/{1}", n, files.Count)); barTotal.Value = pct; })); }
                     string full = Path.Combine(clientDir, f.Path.Replace('/', Path.DirectorySeparatorChar));
                     if (!File.Exists(full)) { t.Add(f); continue; }
                     if (f.Keep) continue;
