@@ -66,9 +66,6 @@ namespace VeldeMex {
             // asks the next request for bytes from..to; (-1, -1) clears it
             public void UseRange(long from, long to) { rangeFrom = from; rangeTo = to; }
 
-            protected override System.Net.WebResponse GetWebResponse(System.Net.WebRequest request) {
-                return Capped(base.GetWebResponse(request));
-            }
             protected override System.Net.WebResponse GetWebResponse(System.Net.WebRequest request, IAsyncResult result) {
                 return Capped(base.GetWebResponse(request, result));
             }
