@@ -109,6 +109,14 @@ namespace VeldeMex.Tests
             File.WriteAllText(Path.Combine(Patch, "manifest.txt"), sb + extra);
         }
 
+        // the stand-in game stubs/Neuz.c, built into the client folder as the README says
+        public void BuildGame()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent;
+            Process.Start("gcc", "-o \"" + C("Neuz.exe") + "\" \"" + Path.Combine(dir.FullName, "stubs", "Neuz.c") + "\"").WaitForExit();
+        }
+
         public static string Sha1(byte[] d) { using (var s = SHA1.Create()) return string.Concat(s.ComputeHash(d).Select(b => b.ToString("x2"))); }
 
         public void Dispose()

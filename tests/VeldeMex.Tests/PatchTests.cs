@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -120,6 +121,25 @@ namespace VeldeMex.Tests
                     Assert.DoesNotContain(served.Log, l => l.StartsWith("GET /files/"));
                     Assert.Equal("3", File.ReadAllText(d.C("version.txt")));
                 }
+            }
+        }
+
+        [Fact]
+        public void WhileTheGameRunsTheStartPatchesNothing()
+        {
+            using (var d = new Dirs())
+            {
+                d.Publish(Game);
+                d.BuildGame();
+                var game = Process.Start(new ProcessStartInfo(d.C("Neuz.exe")) { WorkingDirectory = d.Client, UseShellExecute = false });
+                try
+                {
+                    var form = Ui.Start(d.Client);
+                    Assert.Equal("✔ VelviRio is already running. Ready to start another client!", Ui.Status(form));
+                    Assert.False(File.Exists(d.C("data/world.res")));
+                    Assert.True(((UiButton)Ui.Get<object>(form, "btnPlay")).Enabled);
+                }
+                finally { game.Kill(); game.WaitForExit(); }
             }
         }
 

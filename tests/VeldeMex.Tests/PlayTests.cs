@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -9,21 +8,13 @@ namespace VeldeMex.Tests
 {
     public class PlayTests
     {
-        static string Stub(string name)
-        {
-            var dir = new DirectoryInfo(System.AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent;
-            return Path.Combine(dir.FullName, "stubs", name);
-        }
-
         [Fact]
         public void PlayStartsTheGameInTheClientFolderAndComesBackWhenItEnds()
         {
             using (var d = new Dirs())
             {
                 d.Publish(new Dictionary<string, string>());
-                File.Copy(Stub("Neuz.exe"), d.C("Neuz.exe"));
-                Process.Start("chmod", "+x " + d.C("Neuz.exe")).WaitForExit();
+                d.BuildGame();
                 var form = Ui.Start(d.Client);
 
                 Ui.Click(form, "btnPlay");
