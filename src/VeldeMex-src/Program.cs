@@ -109,10 +109,15 @@ namespace VeldeMex
                 req.UserAgent = "VeldeMex";
                 byte[] payload = body.ToArray();
                 req.ContentLength = payload.Length;
-                using (var rs = await req.GetRequestStreamAsync()) await rs.WriteAsync(payload, 0, payload.Length);
-                using (var resp = (HttpWebResponse)await req.GetResponseAsync())
-                using (var sr = new StreamReader(resp.GetResponseStream()))
-                    return (await sr.ReadToEndAsync()).Trim() == "ok";
+                // the async calls ignore Timeout, so the request is aborted when it runs out
+                using (var cts = new CancellationTokenSource(req.Timeout))
+                using (cts.Token.Register(req.Abort))
+                {
+                    using (var rs = await req.GetRequestStreamAsync()) await rs.WriteAsync(payload, 0, payload.Length);
+                    using (var resp = (HttpWebResponse)await req.GetResponseAsync())
+                    using (var sr = new StreamReader(resp.GetResponseStream()))
+                        return (await sr.ReadToEndAsync()).Trim() == "ok";
+                }
             }
             catch { return false; }
         }

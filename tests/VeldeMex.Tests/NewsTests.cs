@@ -85,7 +85,7 @@ namespace VeldeMex.Tests
                     Ui.CloseAll();
                     return text;
                 }
-                Assert.Equal("Aria Lv 120 Knight Dawn\n\nBo Lv 99 Ringmaster Moon",
+                Assert.Equal("Aria Lv 120 Knight\nDawn\n\nBo Lv 99 Ringmaster\nMoon",
                     Fame("{\"players\": [{\"name\": \"Aria\", \"level\": 120, \"job\": \"Knight\", \"guild\": \"Dawn\"}, {\"name\": \"Bo\", \"level\": 99, \"job\": \"Ringmaster\", \"guild\": \"Moon\"}]}"));
                 Assert.Equal("No daily players yet.", Fame("{\"players\": []}"));
             }

@@ -415,8 +415,8 @@ namespace NortaVio
             string txt = Format != null ? Format(val) : val.ToString();
             using (Font f = BlStyle.BodyX(10f))
             using (SolidBrush b = new SolidBrush(Color.White))
-                g.DrawString(txt, f, b, new RectangleF(Width - ValueW, 0, ValueW, Height),
-                    new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center });
+            using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center })
+                g.DrawString(txt, f, b, new RectangleF(Width - ValueW, 0, ValueW, Height), sf);
         }
     }
 

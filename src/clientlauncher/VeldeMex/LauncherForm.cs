@@ -343,9 +343,9 @@ namespace VeldeMex
             try
             {
                 SetStatus((fullCheck ? "Checking" : "Quick check") + " for updates...");
+                if (string.IsNullOrWhiteSpace(patchUrl)) throw new Exception("Could not read the update URL from PatchUrl.txt");
                 string manifestJson = await DownloadText("manifest.json");
                 string newVersion = await DownloadText("version.txt");
-                if (string.IsNullOrWhiteSpace(patchUrl)) throw new Exception("Could not read the update URL from PatchUrl.txt");
 
                 var jss = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
                 Manifest manifest;
@@ -590,7 +590,7 @@ namespace VeldeMex
                     foreach (var p0 in pts)
                     {
                         var p = p0 as Dictionary<string, object>; if (p == null) continue;
-                        string lines = CleanNews(Convert.ToString(p["name"]) + " Lv " + Convert.ToString(p["level"]) + " " + Convert.ToString(p["job"]) + "\n" + Convert.ToString(p["guild"]));
+                        string lines = (CleanNews(Convert.ToString(p["name"]) + " Lv " + Convert.ToString(p["level"]) + " " + Convert.ToString(p["job"])) + "\n" + CleanNews(Convert.ToString(p["guild"]))).Trim();
                         if (lines.Length == 0) continue;
                         text = (text == null ? "" : text + "\n\n") + lines;
                     }

@@ -16,15 +16,15 @@ namespace VeldeMex {
                 int cur = slides.Count > 1 && t > 5400 ? (slideIdx + 1) % slides.Count : slideIdx;
                 string name = cur < slideNames.Count ? slideNames[cur] : "";
                 using (Font fT = F4(ffCinzelK4, 19f, "Segoe UI Black"))
+                using (StringFormat sf = new StringFormat { LineAlignment = StringAlignment.Center })
                     Outlined(g, name.ToUpperInvariant(), fT, Color.White, Color.FromArgb(220, 10, 40, 110), 5f,
-                        new RectangleF(V4Slider.X + 64f, V4Slider.Bottom - 112f, V4Slider.Width - 128f, 40f),
-                        new StringFormat { LineAlignment = StringAlignment.Center });
+                        new RectangleF(V4Slider.X + 64f, V4Slider.Bottom - 112f, V4Slider.Width - 128f, 40f), sf);
                 string tagline;
                 if (!SlideTaglines.TryGetValue(name, out tagline)) tagline = "";
                 using (Font fTag = F4(ffNunitoB4, 10.5f, "Segoe UI"))
+                using (StringFormat sf = new StringFormat { LineAlignment = StringAlignment.Center })
                     Outlined(g, tagline, fTag, Color.FromArgb(255, 255, 226, 150), Color.FromArgb(170, 10, 30, 80), 3f,
-                        new RectangleF(V4Slider.X + 66f, V4Slider.Bottom - 76f, V4Slider.Width - 132f, 22f),
-                        new StringFormat { LineAlignment = StringAlignment.Center });
+                        new RectangleF(V4Slider.X + 66f, V4Slider.Bottom - 76f, V4Slider.Width - 132f, 22f), sf);
                 int n = slides.Count;
                 float d = 11f, pitch = 21f;
                 float total = (n - 1) * pitch;
