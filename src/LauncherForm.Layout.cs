@@ -32,24 +32,24 @@ namespace VeldeMex {
         };
         private static readonly string[] NeverDelete = { "neuz.ini", "resolution", "regInfo.dat", "launcher.cache", "VeldeMex.ini", LauncherExeName, "uninstall.exe" };
 
-        private static readonly Size V4Size = new Size(1045, 689);
-        private static readonly RectangleF V4Slider = new RectangleF(78f, 190f, 552f, 338f);
-        private static readonly RectangleF[] V4News = new RectangleF[] { new RectangleF(651f, 238f, 216f, 81f), new RectangleF(651f, 348f, 216f, 81f), new RectangleF(652f, 458f, 215f, 83f) };
-        private static readonly RectangleF V4Channel = new RectangleF(145f, 602f, 814f, 31f);
-        private static readonly RectangleF V4Bar = V4Channel;      // la barra ES el canal (mismo hueco)
-        private static readonly PointF V4OrbC = new PointF(522f, 619f);
-        private static readonly RectangleF V5PlayRect = new RectangleF(460.5f, 553f, 123f, 132f);
-        private static readonly Rectangle[] V5FreeSockets = { C5(945.5f, 422.5f, 29f), C5(945.5f, 509f, 29f) };
-        private static readonly RectangleF V5NewsHead = new RectangleF(640f, 186f, 238f, 26f);
-        private static readonly List<PrivateFontCollection> pfc4 = new List<PrivateFontCollection>();
+        private static readonly Size WindowSize = new Size(1045, 689);
+        private static readonly RectangleF SliderRect = new RectangleF(78f, 190f, 552f, 338f);
+        private static readonly RectangleF[] NewsCards = new RectangleF[] { new RectangleF(651f, 238f, 216f, 81f), new RectangleF(651f, 348f, 216f, 81f), new RectangleF(652f, 458f, 215f, 83f) };
+        private static readonly RectangleF BarChannel = new RectangleF(145f, 602f, 814f, 31f);
+        private static readonly RectangleF BarRect = BarChannel;      // la barra ES el canal (mismo hueco)
+        private static readonly PointF OrbCenter = new PointF(522f, 619f);
+        private static readonly RectangleF PlayRect = new RectangleF(460.5f, 553f, 123f, 132f);
+        private static readonly Rectangle[] FreeSockets = { CircleBounds(945.5f, 422.5f, 29f), CircleBounds(945.5f, 509f, 29f) };
+        private static readonly RectangleF NewsHead = new RectangleF(640f, 186f, 238f, 26f);
+        private static readonly List<PrivateFontCollection> fontCollections = new List<PrivateFontCollection>();
         private static readonly Dictionary<string, string> SlideTaglines = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) {
             {"Flarine","Where every legend begins"},{"Saint Morning","The holy city of light"},{"Darkon City","Gateway to the dark lands"},
             {"Khaldera Camp","Last outpost before the wild"},{"Elliun","A hidden jewel of Madrigal"},{"Garden of Rhisis","Ancient ruins of the goddess"},
             {"Darkon 1","Dark forests full of ancient beasts"},{"Darkon 3","Volcanic lands of fire and ash"},{"Darkon Desert","Endless sands and lost treasures"},
             {"Valley of the Risen","Where the fallen rise again"},{"Bahara Desert","Sun scorched dunes of Bahara"},{"Collecting Area","Rare treasures wait to be gathered"}
         };
-        private static readonly string shot4 = Environment.GetEnvironmentVariable("BL_LAUNCHER_SHOT");
-        private static readonly string pctTest4 = Environment.GetEnvironmentVariable("BL_LAUNCHER_PCT");
+        private static readonly string shot = Environment.GetEnvironmentVariable("BL_LAUNCHER_SHOT");
+        private static readonly string pctTest = Environment.GetEnvironmentVariable("BL_LAUNCHER_PCT");
 
         private class SlideAnim {
             public string Path;
@@ -132,26 +132,26 @@ namespace VeldeMex {
         private static int AreaOf(Size s) { return s.Width * s.Height; }
         private static int PixelCount(Size s) { return s.Width * s.Height; }
 
-        private void V4Orb(Graphics g, StringFormat center) {
-            float pct = V4Pct();
-            RectangleF orb = new RectangleF(V4OrbC.X - V4OrbR, V4OrbC.Y - V4OrbR, 2 * V4OrbR, 2 * V4OrbR);
+        private void DrawOrb(Graphics g, StringFormat center) {
+            float pct = BarPercent();
+            RectangleF orb = new RectangleF(OrbCenter.X - OrbRadius, OrbCenter.Y - OrbRadius, 2 * OrbRadius, 2 * OrbRadius);
             // Hover = más brillo; desactivado = más apagado.
-            if (imgEmblem4 != null) {
+            if (imgPlay != null) {
                 bool pvalid = btnPlay.Enabled, phover = pvalid && (btnPlay.Hover || btnPlay.Pressed);
-                RectangleF pbr = V5PlayRect;
+                RectangleF pbr = PlayRect;
                 using (var ia = new ImageAttributes()) {
                     if (phover) ia.SetColorMatrix(new ColorMatrix { Matrix00 = 1.15f, Matrix11 = 1.15f, Matrix22 = 1.10f,
                         Matrix40 = 0.06f, Matrix41 = 0.06f, Matrix42 = 0.06f });
                     else if (!pvalid) ia.SetColorMatrix(new ColorMatrix { Matrix00 = 0.8f, Matrix11 = 0.8f, Matrix22 = 0.85f });
-                    g.DrawImage(imgEmblem4, Rectangle.Round(pbr), 0, 0, imgEmblem4.Width, imgEmblem4.Height, GraphicsUnit.Pixel, ia);
+                    g.DrawImage(imgPlay, Rectangle.Round(pbr), 0, 0, imgPlay.Width, imgPlay.Height, GraphicsUnit.Pixel, ia);
                 }
                 if (pvalid) {
-                    using (Font F = F4(ffCinzelK4, 18f, "Segoe UI Black"))
+                    using (Font F = ArtFont(ffCinzel, 18f, "Segoe UI Black"))
                         Outlined(g, "PLAY", F, Color.White, Color.FromArgb(230, 4, 24, 42), 4, new RectangleF(orb.X - 10, orb.Y, orb.Width + 20, orb.Height), center);
                 } else {
-                    using (Font F = F4(ffCinzelK4, 10.5f, "Segoe UI Black"))
+                    using (Font F = ArtFont(ffCinzel, 10.5f, "Segoe UI Black"))
                         Outlined(g, "LOADING", F, Color.White, Color.FromArgb(230, 4, 24, 42), 3.5f, new RectangleF(orb.X - 10, orb.Y - 9, orb.Width + 20, orb.Height), center);
-                    using (Font F = F4(ffNunitoXB4, 11f, "Segoe UI Black"))
+                    using (Font F = ArtFont(ffNunitoExtraBold, 11f, "Segoe UI Black"))
                         Outlined(g, ((int)Math.Round(pct)) + "%", F, Color.FromArgb(255, 200, 238, 255), Color.FromArgb(230, 4, 24, 42), 3.5f, new RectangleF(orb.X, orb.Y + 13, orb.Width, orb.Height), center);
                 }
                 return;
@@ -167,8 +167,8 @@ namespace VeldeMex {
                 using (var shine = new SolidBrush(Color.FromArgb(28, 255, 255, 255)))
                     for (int k = 0; k < 8; k++) {
                         double a = k * Math.PI / 4;
-                        PointF[] w = { V4OrbC, new PointF(V4OrbC.X + (float)Math.Cos(a - 0.18) * V4OrbR, V4OrbC.Y + (float)Math.Sin(a - 0.18) * V4OrbR),
-                                       new PointF(V4OrbC.X + (float)Math.Cos(a + 0.18) * V4OrbR, V4OrbC.Y + (float)Math.Sin(a + 0.18) * V4OrbR) };
+                        PointF[] w = { OrbCenter, new PointF(OrbCenter.X + (float)Math.Cos(a - 0.18) * OrbRadius, OrbCenter.Y + (float)Math.Sin(a - 0.18) * OrbRadius),
+                                       new PointF(OrbCenter.X + (float)Math.Cos(a + 0.18) * OrbRadius, OrbCenter.Y + (float)Math.Sin(a + 0.18) * OrbRadius) };
                         g.FillPolygon(shine, w);
                     }
                 g.Restore(st);
@@ -179,48 +179,48 @@ namespace VeldeMex {
                     int ph = (Environment.TickCount / 300) % 4;
                     for (int k = 0; k < 3; k++)
                         using (var db = new SolidBrush(Color.FromArgb(k < ph ? 255 : 110, 255, 255, 255)))
-                            g.FillEllipse(db, V4OrbC.X - 14 + k * 11, V4OrbC.Y + 14, 6, 6);
+                            g.FillEllipse(db, OrbCenter.X - 14 + k * 11, OrbCenter.Y + 14, 6, 6);
                 }
             }
         }
 
-        private void V4RenderTop(Graphics g, StringFormat center) {
+        private void RenderTop(Graphics g, StringFormat center) {
             string snap = (lblStatus.Text ?? "") + "|" + serverOnline;
             foreach (UiButton b in new[] { btnMin, btnSettings, btnClose, btnHome, btnDiscord, btnCheck })
                 snap += b.Hover ? "h" : (b.Pressed ? "p" : "-");
-            Layer(ref topLayer4, ref topKey4, snap, new Rectangle(Point.Empty, V4Size), g, gg => { V4Top(gg, center); });
+            Layer(ref topLayer, ref topKey, snap, new Rectangle(Point.Empty, WindowSize), g, gg => { DrawTop(gg, center); });
         }
 
-        private void V4Top(Graphics g, StringFormat center) {
+        private void DrawTop(Graphics g, StringFormat center) {
             // El marco se dibuja una vez en un buffer y se blitea cacheado.
-            if (frameFast4 == null && imgFrame4 != null) {
-                frameFast4 = new Bitmap(V4Size.Width, V4Size.Height, PixelFormat.Format32bppPArgb);
-                using (Graphics fg = Graphics.FromImage(frameFast4)) {
+            if (frameCache == null && imgFrame != null) {
+                frameCache = new Bitmap(WindowSize.Width, WindowSize.Height, PixelFormat.Format32bppPArgb);
+                using (Graphics fg = Graphics.FromImage(frameCache)) {
                     fg.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                    fg.DrawImage(imgFrame4, new Rectangle(0, 0, V4Size.Width, V4Size.Height));
+                    fg.DrawImage(imgFrame, new Rectangle(0, 0, WindowSize.Width, WindowSize.Height));
                 }
             }
-            if (frameFast4 != null) {
+            if (frameCache != null) {
                 var qc = g.CompositingQuality;
                 g.CompositingQuality = CompositingQuality.HighSpeed;
-                g.DrawImageUnscaled(frameFast4, 0, 0);
+                g.DrawImageUnscaled(frameCache, 0, 0);
                 g.CompositingQuality = qc;
             }
-            if (imgBtn5 != null) {
+            if (imgButton != null) {
                 foreach (var b in new[] { btnMin, btnSettings, btnClose, btnHome, btnDiscord, btnCheck }) {
                     RectangleF hq = RectangleF.Inflate(b.Bounds, b.Bounds.Width * 0.12f, b.Bounds.Height * 0.12f);
-                    g.DrawImage(imgBtn5, hq);
-                    Image ico; if (icons5.TryGetValue(b, out ico) && ico != null) {
+                    g.DrawImage(imgButton, hq);
+                    Image ico; if (buttonIcons.TryGetValue(b, out ico) && ico != null) {
                         float sz = b.Bounds.Width * (b == btnHome || b == btnDiscord ? 0.62f : 0.72f);
                         g.DrawImage(ico, b.Bounds.X + (b.Bounds.Width - sz) / 2, b.Bounds.Y + (b.Bounds.Height - sz) / 2, sz, sz);
                     }
                 }
-                foreach (var r in V5FreeSockets)
-                    g.DrawImage(imgBtn5, RectangleF.Inflate(r, r.Width * 0.12f, r.Height * 0.12f));
+                foreach (var r in FreeSockets)
+                    g.DrawImage(imgButton, RectangleF.Inflate(r, r.Width * 0.12f, r.Height * 0.12f));
             } else foreach (var b in new[] { btnMin, btnSettings, btnClose, btnHome, btnDiscord, btnCheck }) DrawButton(g, b);
             // Titular HOT NEWS generado, anclado al borde superior del frame de novedades.
-            using (Font F = F4(ffCinzelK4, 11.5f, "Segoe UI Black"))
-                Outlined(g, "HOT NEWS", F, Color.FromArgb(255, 245, 220, 154), Color.FromArgb(220, 8, 14, 22), 3, V5NewsHead, center);
+            using (Font F = ArtFont(ffCinzel, 11.5f, "Segoe UI Black"))
+                Outlined(g, "HOT NEWS", F, Color.FromArgb(255, 245, 220, 154), Color.FromArgb(220, 8, 14, 22), 3, NewsHead, center);
             // Hover genérico de los 6 botones: halo redondo.
             foreach (var b in new[] { btnMin, btnSettings, btnClose, btnHome, btnDiscord, btnCheck })
                 if (b.Hover || b.Pressed) {
@@ -230,11 +230,11 @@ namespace VeldeMex {
                             g.FillPath(hb, gp);
                     }
                     if (!string.IsNullOrEmpty(b.Tip)) {
-                        using (Font tf = F4(ffNunitoB4, 9, "Segoe UI Semibold")) {
+                        using (Font tf = ArtFont(ffNunitoBold, 9, "Segoe UI Semibold")) {
                             var ts = g.MeasureString(b.Tip, tf);
                             RectangleF tr = new RectangleF(b.Bounds.X + b.Bounds.Width / 2f - ts.Width / 2 - 6, b.Bounds.Bottom + 4, ts.Width + 12, ts.Height + 4);
-                            if (tr.Right > V4Size.Width - 4) tr.X = V4Size.Width - 4 - tr.Width;
-                            using (var gp = RR(tr, 5))
+                            if (tr.Right > WindowSize.Width - 4) tr.X = WindowSize.Width - 4 - tr.Width;
+                            using (var gp = RoundRect(tr, 5))
                             using (var tb = new SolidBrush(Color.FromArgb(225, 8, 24, 60)))
                                 g.FillPath(tb, gp);
                             g.DrawString(b.Tip, tf, Brushes.White, tr, center);

@@ -232,11 +232,11 @@ namespace VeldeMex {
             lblServer.ForeColor = online ? Color.FromArgb(20, 140, 70) : Color.FromArgb(190, 40, 40);   // green/red
         }
 
-        struct PT4 { public int X, Y; }
-        struct SZ4 { public int W, H; }
+        struct POINT { public int X, Y; }
+        struct SIZE { public int W, H; }
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
-        struct BL4 { public byte Op, Flags, Alpha, Format; }   // BLENDFUNCTION (4 bytes)
-        struct BMIH4 {
+        struct BLENDFUNCTION { public byte Op, Flags, Alpha, Format; }   // 4 bytes
+        struct BITMAPINFOHEADER {
             public int Size, Width, Height;
             public short Planes, BitCount;
             public int Compression, SizeImage, XPels, YPels, ClrUsed, ClrImportant;

@@ -165,8 +165,8 @@ namespace VeldeMex
         {
             Graphics g = e.Graphics;
             NortaVio.BlStyle.Hq(g);
-            if (imgFrame4 == null)
-                using (GraphicsPath ch = RR(V4Channel, V4Channel.Height / 2f))
+            if (imgFrame == null)
+                using (GraphicsPath ch = RoundRect(BarChannel, BarChannel.Height / 2f))
                 using (var bg = new LinearGradientBrush(ClientRectangle, Color.FromArgb(22, 64, 140), Color.FromArgb(6, 18, 44), 90f))
                 using (var cb = new SolidBrush(Color.FromArgb(210, 4, 14, 36)))
                 {
@@ -174,13 +174,13 @@ namespace VeldeMex
                     g.FillPath(cb, ch);
                 }
             if (slides.Count > 0)   // the next slide shows from 5.4 s on, as its title does
-                Cover(g, slides[slides.Count > 1 && slideClock.ElapsedMilliseconds > 5400 ? (slideIdx + 1) % slides.Count : slideIdx], V4Slider);
+                Cover(g, slides[slides.Count > 1 && slideClock.ElapsedMilliseconds > 5400 ? (slideIdx + 1) % slides.Count : slideIdx], SliderRect);
             else
-                using (var sb = new LinearGradientBrush(V4Slider, Color.FromArgb(70, 150, 225), Color.FromArgb(12, 44, 110), 90f))
-                    g.FillRectangle(sb, V4Slider);
-            V4SliderTop(g);
+                using (var sb = new LinearGradientBrush(SliderRect, Color.FromArgb(70, 150, 225), Color.FromArgb(12, 44, 110), 90f))
+                    g.FillRectangle(sb, SliderRect);
+            DrawSliderTop(g);
             using (var center = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
-                V4RenderMid(g, center);
+                RenderMid(g, center);
         }
 
         UiButton HitTest(Point p)
@@ -192,7 +192,7 @@ namespace VeldeMex
 
         int NewsRowAt(Point pt)
         {
-            int i = V4NewsRowAt(pt);
+            int i = NewsCardAt(pt);
             return (i >= 0 && i < webNewsMeta.Count) ? i : -1;
         }
 
@@ -201,21 +201,21 @@ namespace VeldeMex
             base.OnMouseMove(e);
             var hit = HitTest(e.Location);
             bool dirty = false;
-            bool ng = NewsRowAt(mouse4) >= 0 || NewsRowAt(e.Location) >= 0; mouse4 = e.Location; if (ng) dirty = true;
+            bool ng = NewsRowAt(mouse) >= 0 || NewsRowAt(e.Location) >= 0; mouse = e.Location; if (ng) dirty = true;
             foreach (var b in buttons)
             {
                 bool h = b == hit;
                 if (b.Hover != h) { b.Hover = h; dirty = true; }
             }
             Cursor = (hit != null && hit.Enabled) || NewsRowAt(e.Location) >= 0 ? Cursors.Hand : Cursors.Default;
-            if (dirty) { hoverDirty4 = true; Invalidate(); }
+            if (dirty) { hoverDirty = true; Invalidate(); }
         }
 
         protected override void OnMouseLeave(EventArgs e)
         {
             base.OnMouseLeave(e);
             foreach (var b in buttons) { b.Hover = false; b.Pressed = false; }
-            mouse4 = new Point(-1, -1); Invalidate();
+            mouse = new Point(-1, -1); Invalidate();
         }
 
         protected override void OnMouseDown(MouseEventArgs e)

@@ -134,7 +134,7 @@ namespace VeldeMex.Tests
 
                 Assert.Equal(new[] { "Flarine", "Saint Morning" }, Ui.Get<List<string>>(form, "slideNames"));
                 var turns = new List<int>();
-                foreach (var arrow in new[] { "btnNext4", "btnNext4", "btnPrev4" }) { Ui.Click(form, arrow); turns.Add(Ui.Get<int>(form, "slideIdx")); }
+                foreach (var arrow in new[] { "btnNext", "btnNext", "btnPrev" }) { Ui.Click(form, arrow); turns.Add(Ui.Get<int>(form, "slideIdx")); }
                 Assert.Equal(new[] { 1, 0, 1 }, turns);
             }
         }
