@@ -36,7 +36,7 @@ namespace VeldeMex {
         private static readonly RectangleF SliderRect = new RectangleF(78f, 190f, 552f, 338f);
         private static readonly RectangleF[] NewsCards = new RectangleF[] { new RectangleF(651f, 238f, 216f, 81f), new RectangleF(651f, 348f, 216f, 81f), new RectangleF(652f, 458f, 215f, 83f) };
         private static readonly RectangleF BarChannel = new RectangleF(145f, 602f, 814f, 31f);
-        private static readonly RectangleF BarRect = BarChannel;      // la barra ES el canal (mismo hueco)
+        private static readonly RectangleF BarRect = BarChannel;      // the bar is the channel (same slot)
         private static readonly PointF OrbCenter = new PointF(522f, 619f);
         private static readonly RectangleF PlayRect = new RectangleF(460.5f, 553f, 123f, 132f);
         private static readonly Rectangle[] FreeSockets = { CircleBounds(945.5f, 422.5f, 29f), CircleBounds(945.5f, 509f, 29f) };
@@ -58,7 +58,7 @@ namespace VeldeMex {
             public Bitmap Sheet;
         }
 
-        // WebClient con GZip/Deflate en la petición e IPv6 saltado (fallback IPv4).
+        // WebClient that asks for GZip/Deflate and skips IPv6 (falls back to IPv4).
         private class FastWebClient : System.Net.WebClient {
             public int lim = int.MaxValue;                     // speed cap, bytes per second
             private long rangeFrom = -1, rangeTo = -1;
@@ -135,7 +135,7 @@ namespace VeldeMex {
         private void DrawOrb(Graphics g, StringFormat center) {
             float pct = BarPercent();
             RectangleF orb = new RectangleF(OrbCenter.X - OrbRadius, OrbCenter.Y - OrbRadius, 2 * OrbRadius, 2 * OrbRadius);
-            // Hover = más brillo; desactivado = más apagado.
+            // Hover = brighter; disabled = dimmer.
             if (imgPlay != null) {
                 bool pvalid = btnPlay.Enabled, phover = pvalid && (btnPlay.Hover || btnPlay.Pressed);
                 RectangleF pbr = PlayRect;
@@ -156,7 +156,7 @@ namespace VeldeMex {
                 }
                 return;
             }
-            // Fallback si no hay arte de play:
+            // Fallback when there is no play art:
             using (var path = new GraphicsPath()) {
                 path.AddEllipse(orb);
                 bool valid = btnPlay.Enabled, hov = valid && (btnPlay.Hover || btnPlay.Pressed);
@@ -192,7 +192,7 @@ namespace VeldeMex {
         }
 
         private void DrawTop(Graphics g, StringFormat center) {
-            // El marco se dibuja una vez en un buffer y se blitea cacheado.
+            // The frame is drawn once into a buffer, then blitted from it.
             if (frameCache == null && imgFrame != null) {
                 frameCache = new Bitmap(WindowSize.Width, WindowSize.Height, PixelFormat.Format32bppPArgb);
                 using (Graphics fg = Graphics.FromImage(frameCache)) {
@@ -218,10 +218,10 @@ namespace VeldeMex {
                 foreach (var r in FreeSockets)
                     g.DrawImage(imgButton, RectangleF.Inflate(r, r.Width * 0.12f, r.Height * 0.12f));
             } else foreach (var b in new[] { btnMin, btnSettings, btnClose, btnHome, btnDiscord, btnCheck }) DrawButton(g, b);
-            // Titular HOT NEWS generado, anclado al borde superior del frame de novedades.
+            // Generated HOT NEWS title, anchored to the top edge of the news frame.
             using (Font F = ArtFont(ffCinzel, 11.5f, "Segoe UI Black"))
                 Outlined(g, "HOT NEWS", F, Color.FromArgb(255, 245, 220, 154), Color.FromArgb(220, 8, 14, 22), 3, NewsHead, center);
-            // Hover genérico de los 6 botones: halo redondo.
+            // Shared hover of the 6 buttons: a round halo.
             foreach (var b in new[] { btnMin, btnSettings, btnClose, btnHome, btnDiscord, btnCheck })
                 if (b.Hover || b.Pressed) {
                     using (var gp = new GraphicsPath()) {
