@@ -248,7 +248,7 @@ namespace VeldeMex {
         private void OnFormClosedStopAnim(object sender, FormClosedEventArgs e) { anim.Stop(); }
 
         private async void OnStartUpdate(object sender, EventArgs e) {
-            await run(false);
+            await CheckAndPatch(false);
             RefreshLauncherNews();
         }
 

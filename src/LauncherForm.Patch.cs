@@ -27,7 +27,7 @@ namespace VeldeMex
     /// </summary>
     internal partial class LauncherForm : Form
     {
-        private async Task run(bool fullCheck)
+        private async Task CheckAndPatch(bool fullCheck)
         {
             SetReady(false);
             btnCheck.Enabled = btnSettings.Enabled = false;

@@ -181,7 +181,7 @@ namespace VeldeMex {
             playChecking = false;
 
             if (needUpdate) {
-                await run(false);
+                await CheckAndPatch(false);
                 if (ready) StartGame();   // update finished → continue like nothing happened
                 return;
             }

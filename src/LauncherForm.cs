@@ -494,10 +494,10 @@ namespace VeldeMex
                             entry.ExtractToFile(dest, true);
                         }
                     SetProgress(96);
-                    string rootUrl = tmp.Length == 3 ? tmp.Substring(0, 2) + Path.DirectorySeparatorChar : tmp + Path.DirectorySeparatorChar;
+                    string rootDir = tmp.Length == 3 ? tmp.Substring(0, 2) + Path.DirectorySeparatorChar : tmp + Path.DirectorySeparatorChar;
                     foreach (string p in Directory.GetFiles(tmp, "*", SearchOption.AllDirectories))
                     {
-                        string dest = Path.Combine(clientDir, p.Substring(rootUrl.Length));
+                        string dest = Path.Combine(clientDir, p.Substring(rootDir.Length));
                         Directory.CreateDirectory(Path.GetDirectoryName(dest));
                         File.Copy(p, dest, true);
                     }

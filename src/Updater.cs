@@ -35,7 +35,7 @@ namespace VeldeMex
         public List<string> Deletes = new List<string>();
 
         // reject dangerous server-provided paths (zip-slip style)
-        private static bool BlSafeRel(string r)
+        private static bool IsSafeRelPath(string r)
         {
             return !string.IsNullOrEmpty(r) && !r.Contains("..") && !r.Contains(":") && !Path.IsPathRooted(r);
         }
@@ -52,8 +52,8 @@ namespace VeldeMex
                 else if (p[0] == "server" && p.Length > 1) m.Server = p[1];
                 else if (p[0] == "discord" && p.Length > 1) m.Discord = p[1];
                 else if (p[0] == "homepage" && p.Length > 1) m.Homepage = p[1];
-                else if (p[0] == "delete" && p.Length > 1 && BlSafeRel(p[1])) m.Deletes.Add(p[1]);
-                else if (p[0] == "file" && p.Length >= 6 && BlSafeRel(p[1]))
+                else if (p[0] == "delete" && p.Length > 1 && IsSafeRelPath(p[1])) m.Deletes.Add(p[1]);
+                else if (p[0] == "file" && p.Length >= 6 && IsSafeRelPath(p[1]))
                     m.Files.Add(new ManifestEntry
                     {
                         Path = p[1],
