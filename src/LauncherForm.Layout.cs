@@ -138,12 +138,11 @@ namespace VeldeMex {
             // Hover = brighter; disabled = dimmer.
             if (imgPlay != null) {
                 bool pvalid = btnPlay.Enabled, phover = pvalid && (btnPlay.Hover || btnPlay.Pressed);
-                RectangleF pbr = PlayRect;
                 using (var ia = new ImageAttributes()) {
                     if (phover) ia.SetColorMatrix(new ColorMatrix { Matrix00 = 1.15f, Matrix11 = 1.15f, Matrix22 = 1.10f,
                         Matrix40 = 0.06f, Matrix41 = 0.06f, Matrix42 = 0.06f });
                     else if (!pvalid) ia.SetColorMatrix(new ColorMatrix { Matrix00 = 0.8f, Matrix11 = 0.8f, Matrix22 = 0.85f });
-                    g.DrawImage(imgPlay, Rectangle.Round(pbr), 0, 0, imgPlay.Width, imgPlay.Height, GraphicsUnit.Pixel, ia);
+                    g.DrawImage(imgPlay, Rectangle.Round(PlayRect), 0, 0, imgPlay.Width, imgPlay.Height, GraphicsUnit.Pixel, ia);
                 }
                 if (pvalid) {
                     using (Font F = ArtFont(ffCinzel, 18f, "Segoe UI Black"))

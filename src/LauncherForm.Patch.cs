@@ -39,7 +39,7 @@ namespace VeldeMex
                 else
                 {
                     try { manifest = Manifest.Parse(await DownloadText("manifest.txt")); lblVersion.Text = "Patch version " + manifest.Version; } catch { }
-                    try { string n = await DownloadText("news.txt"); news.Text = n; } catch { news.Text = DefaultNews; }
+                    try { news.Text = await DownloadText("news.txt"); } catch { news.Text = DefaultNews; }
                     if (string.IsNullOrWhiteSpace(news.Text)) news.Text = DefaultNews;
                 }
                 CheckServerStatus(null); LoadFameAsync();
@@ -58,7 +58,7 @@ namespace VeldeMex
                 SetStatus("⚠ Patch server unreachable" + (canPlay ? ". You can still play, but files may be outdated." : "."));
                 news.Text = "The patch server is currently unreachable.\n\n" + e.Message; SetReady(canPlay); return; }
             lblVersion.Text = "Patch version " + manifest.Version;
-            try { string n = await DownloadText("news.txt"); news.Text = n; } catch { news.Text = DefaultNews; }
+            try { news.Text = await DownloadText("news.txt"); } catch { news.Text = DefaultNews; }
             if (string.IsNullOrWhiteSpace(news.Text)) news.Text = DefaultNews;
             LoadFameAsync();
             CheckServerStatus(null);
@@ -118,7 +118,7 @@ namespace VeldeMex
 
         private async Task<List<ManifestEntry>> CheckFiles(List<ManifestEntry> files, Dictionary<string, string> cache, bool force)
         {
-            var todo = await Task.Run(() => {
+            return await Task.Run(() => {
                 var t = new List<ManifestEntry>();
                 for (int i = 0; i < files.Count; i++)
                 {
@@ -131,7 +131,6 @@ namespace VeldeMex
                 }
                 return t;
             });
-            return todo;
         }
     }
 }

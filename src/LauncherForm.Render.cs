@@ -166,8 +166,7 @@ namespace VeldeMex {
             }
         }
         private void RenderRest(Graphics g, StringFormat center) {
-            bool can = btnPlay.Enabled;
-            string key = (int)(BarPercent() * 4) + "|" + can + (btnPlay.Hover || btnPlay.Pressed) + "|" + lblStatus.Text
+            string key = (int)(BarPercent() * 4) + "|" + btnPlay.Enabled + (btnPlay.Hover || btnPlay.Pressed) + "|" + lblStatus.Text
                          + "|" + serverOnline;
             Rectangle barArea = Rectangle.Ceiling(BarChannel); barArea.Inflate(4, 3);
             if (newsCache != null) g.DrawImageUnscaled(newsCache, newsAt);
