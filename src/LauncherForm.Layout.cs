@@ -59,25 +59,25 @@ namespace VeldeMex {
         }
 
         // WebClient that asks for GZip/Deflate and skips IPv6 (falls back to IPv4).
-        private class FastWebClient : System.Net.WebClient {
+        private class FastWebClient : WebClient {
             public int lim = int.MaxValue;                     // speed cap, bytes per second
             private long rangeFrom = -1, rangeTo = -1;
 
             // asks the next request for bytes from..to; (-1, -1) clears it
             public void UseRange(long from, long to) { rangeFrom = from; rangeTo = to; }
 
-            protected override System.Net.WebResponse GetWebResponse(System.Net.WebRequest request, IAsyncResult result) {
+            protected override WebResponse GetWebResponse(WebRequest request, IAsyncResult result) {
                 return Capped(base.GetWebResponse(request, result));
             }
-            private System.Net.WebResponse Capped(System.Net.WebResponse r) {
+            private WebResponse Capped(WebResponse r) {
                 return lim < int.MaxValue && r != null ? new CappedResponse(r, lim) : r;
             }
 
-            protected override System.Net.WebRequest GetWebRequest(Uri address) {
+            protected override WebRequest GetWebRequest(Uri address) {
                 var wr = base.GetWebRequest(address);
-                var hr = wr as System.Net.HttpWebRequest;
+                var hr = wr as HttpWebRequest;
                 if (hr != null) {
-                    hr.AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate;
+                    hr.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                     hr.ServicePoint.BindIPEndPointDelegate = (sp, remote, retry) => {
                         if (remote.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
                             throw new NotSupportedException("IPv6 skipped");
@@ -90,13 +90,13 @@ namespace VeldeMex {
         }
 
         // a response whose stream is read at no more than lim bytes per second
-        private class CappedResponse : System.Net.WebResponse {
-            private readonly System.Net.WebResponse inner;
+        private class CappedResponse : WebResponse {
+            private readonly WebResponse inner;
             private readonly int lim;
-            public CappedResponse(System.Net.WebResponse inner, int lim) { this.inner = inner; this.lim = lim; }
+            public CappedResponse(WebResponse inner, int lim) { this.inner = inner; this.lim = lim; }
             public override long ContentLength { get { return inner.ContentLength; } set { } }
             public override string ContentType { get { return inner.ContentType; } set { } }
-            public override System.Net.WebHeaderCollection Headers { get { return inner.Headers; } }
+            public override WebHeaderCollection Headers { get { return inner.Headers; } }
             public override Uri ResponseUri { get { return inner.ResponseUri; } }
             public override void Close() { inner.Close(); }
             public override Stream GetResponseStream() { return new CappedStream(inner.GetResponseStream(), lim); }

@@ -31,7 +31,7 @@ namespace VeldeMex
             {
                 BitmapData data = sub.LockBits(new Rectangle(0, 0, sub.Width, sub.Height), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
                 byte[] px = new byte[data.Stride * sub.Height];
-                System.Runtime.InteropServices.Marshal.Copy(data.Scan0, px, 0, px.Length);
+                Marshal.Copy(data.Scan0, px, 0, px.Length);
                 for (int x = 0; x < sub.Width; x++)
                 {
                     float nrm = ((x1 + x - off) + 0.5f) / span;
@@ -42,7 +42,7 @@ namespace VeldeMex
                         px[i] = (byte)(px[i] * Math.Max(0f, factor));
                     }
                 }
-                System.Runtime.InteropServices.Marshal.Copy(px, 0, data.Scan0, px.Length);
+                Marshal.Copy(px, 0, data.Scan0, px.Length);
                 sub.UnlockBits(data);
                 g.DrawImage(sub, new Rectangle(inner.X + x1, inner.Y, sub.Width, sub.Height));
             }
@@ -324,7 +324,7 @@ namespace VeldeMex
         static string Sha1OfFile(string path)
         {
             using (SHA1 sha = SHA1.Create())
-            using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 16))
+            using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, BufSize))
                 return string.Concat(sha.ComputeHash(fs).Select(b => b.ToString("x2")));
         }
         static string LocalSha1(string full, string rel, Dictionary<string, string> cache, bool force)
@@ -503,7 +503,7 @@ namespace VeldeMex
                     }
                 }
                 finally { try { Directory.Delete(tmp, true); File.Delete(zipPath); } catch { } }
-                string pkgVersion = IsHttp ? (await DownloadText("full_package.json")) : (File.Exists(Path.Combine(patchUrl, "full_package.json")) ? System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(patchUrl, "full_package.json"))) : "");
+                string pkgVersion = IsHttp ? (await DownloadText("full_package.json")) : (File.Exists(Path.Combine(patchUrl, "full_package.json")) ? Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(patchUrl, "full_package.json"))) : "");
                 var verMatch = Regex.Match(pkgVersion ?? "", "\"version\"\\s*:\\s*\"([^\"]*)\"");
                 File.WriteAllText(Path.Combine(clientDir, "version.txt"), verMatch.Success ? verMatch.Groups[1].Value : launcherVersion, Encoding.ASCII);
                 SetProgress(100);
