@@ -103,7 +103,7 @@ namespace VeldeMex
                 using (cts.Token.Register(req.Abort))
                 {
                     using (var rs = await req.GetRequestStreamAsync()) await rs.WriteAsync(payload, 0, payload.Length);
-                    using (var resp = (HttpWebResponse)await req.GetResponseAsync())
+                    using (var resp = await req.GetResponseAsync())
                     using (var sr = new StreamReader(resp.GetResponseStream()))
                         return (await sr.ReadToEndAsync()).Trim() == "ok";
                 }

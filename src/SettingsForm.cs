@@ -34,7 +34,7 @@ namespace VeldeMex {
 
             var res = new BlCombo();
             int w = ini.GetInt("resolution", 1024), h = ini.GetInt("resolution", 768, 1);
-            res.Items.AddRange(Resolutions.Select(r => (object)(r.Width + " x " + r.Height)));
+            res.Items.AddRange(Resolutions.Select(r => r.Width + " x " + r.Height));
             string cur = w + " x " + h;
             if (!res.Items.Contains(cur)) res.Items.Add(cur);
             res.SelectedItem = cur;
